@@ -33,18 +33,25 @@ public class GameTests
     }
 
     [Fact]
-    public void BlockBlastAgentAsksForANewSetAndEndsTheGameWhenNothingFits()
+    public void BlockBlastAgentPlacesBlocksAsksForNewSetsAndEndsTheGameWhenNothingFits()
     {
-        HighFlowBlockProviderAgent provider = Start<HighFlowBlockProviderAgent>(false);
+        HighFlowBlockProviderAgent highFlow = Start<HighFlowBlockProviderAgent>(false);
         Engine.RunFrame(); // the first set arrives
+        BlockShape first = Grid.currentBlocks[0].shape;
+        Assert.Equal(0.02 * first.cells.Count * 0.25, RewardOf(highFlow, Engine.RunFrame), Tolerance);
         Grid.currentBlocks.Clear();
         Run(2);
         Assert.Equal(3, Grid.currentBlocks.Count);
 
+        SimpleBlockProviderAgent simple = Start<SimpleBlockProviderAgent>(false);
+        Engine.RunFrame();
+        Grid.currentBlocks.Clear();
+        Run(2);
+        Assert.Equal(3, Grid.currentBlocks.Count);
         Grid.currentBlocks.Clear();
         LayLattice();
         Grid.SpawnSpecificBlock(BlockShape.Create3x3());
-        Object.FindObjectOfType<BlockBlastAgent>().OnNewBlocksProvided();
-        Assert.Equal(1, provider.CompletedEpisodes);
+        Engine.RunFrame();
+        Assert.Equal(1, simple.CompletedEpisodes);
     }
 }
