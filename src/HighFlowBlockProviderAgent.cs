@@ -203,7 +203,7 @@ public class HighFlowBlockProviderAgent : Agent
         sensor.AddObservation(comboActive ? 1f : 0f);
         
         // Combo timeout counter second (1) - normalized, shows danger
-        sensor.AddObservation((float)turnsSinceLastLineClear / comboTimeoutTurns);
+        sensor.AddObservation(Mathf.Min((float)turnsSinceLastLineClear / comboTimeoutTurns, 1f));
         
         // Combo statistics (1) - learning feedback
         sensor.AddObservation(totalCombosThisEpisode / 60.0f); // Normalize (max ~60 lines per episode)

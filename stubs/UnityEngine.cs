@@ -57,6 +57,14 @@ namespace UnityEngine
         public static float time { get; internal set; }
     }
 
+    public static class Mathf
+    {
+        public static float Min(float a, float b)
+        {
+            return a < b ? a : b;
+        }
+    }
+
     public static class Random
     {
         private static System.Random generator = new System.Random();
