@@ -61,7 +61,7 @@ namespace UnityEngine
     {
         public static float Min(float a, float b)
         {
-            return a < b ? a : b;
+            return System.Math.Min(a, b);
         }
     }
 
