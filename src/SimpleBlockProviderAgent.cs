@@ -71,7 +71,7 @@ public class SimpleBlockProviderAgent : Agent
             }
             
             // Manual play mode: automatically request new blocks when dock is empty
-            if (!isRequestingBlocks && IsDocktEmpty())
+            if (!isRequestingBlocks && IsDockEmpty())
             {
                 if (enableDebugLogging)
                 {
@@ -82,7 +82,7 @@ public class SimpleBlockProviderAgent : Agent
         }
     }
     
-    private bool IsDocktEmpty()
+    private bool IsDockEmpty()
     {
         // Check if gridManager has no blocks, including null checks for destroyed blocks
         if (gridManager.currentBlocks == null || gridManager.currentBlocks.Count == 0)
