@@ -218,7 +218,7 @@ public class HighFlowBlockProviderAgent : Agent
             BlockShape shape = blockVocabulary[i];
             
             // Add normalized block position data (19 observations per shape)
-            for (int cellIndex = 0; cellIndex < 9; cellIndex++)
+            for (int cellIndex = 0; cellIndex < MAX_BLOCK_CELLS; cellIndex++)
             {
                 if (cellIndex < shape.cells.Count)
                 {
@@ -234,7 +234,7 @@ public class HighFlowBlockProviderAgent : Agent
                 observationCount += 2;
             }
             // Cell count (normalized)
-            sensor.AddObservation(shape.cells.Count / 9.0f);
+            sensor.AddObservation((float)shape.cells.Count / MAX_BLOCK_CELLS);
             blockObservationCount++;
             observationCount++;
         }
