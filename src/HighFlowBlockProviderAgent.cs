@@ -771,9 +771,8 @@ public class HighFlowBlockProviderAgent : Agent
             else if (enableDebugLogging && dockIsEmpty && !(notCurrentlyRequesting && hasMinimumInterval))
             {
                 float timeSinceLastRequest = Time.time - lastBlockRequestTime;
-                // This wait uses a literal 0.5 rather than MIN_REQUEST_INTERVAL, and it can show a
-                // negative value while a request is still in flight.
-                Debug.Log($"[HighFlowAgent] Manual mode: Dock empty but waiting {0.5f - timeSinceLastRequest:F1}s before next request");
+                // This can show a negative value while a request is still in flight.
+                Debug.Log($"[HighFlowAgent] Manual mode: Dock empty but waiting {MIN_REQUEST_INTERVAL - timeSinceLastRequest:F1}s before next request");
             }
         }
     }
